@@ -82,6 +82,7 @@ namespace COMLink
 			MutexClass mutex = null;
 			bool bErrorInConfigurationOccurred = false; // Flag indicating if an error occurred in any scheduled report's configuration
 			bool bDisableScheduledReport= false;  // Flag indicating that scheduled report was disabled
+			bool bAddedRunning = false; // Has this run marked the schedule as running?
 			PropertiesInfoPlugin propInfo = null;
 			string sReportName = null;
 			try 
@@ -102,9 +103,8 @@ namespace COMLink
 
 				LANDETROLog.LogEntry(LANDETROLogType.LOGDEBUG, "The current generation date retreived from the xml file is: " + dtCurrentGenerationDate.ToString(new CultureInfo("en-US", false)));
 
-				// Guards against overlapping runs of the same schedule. Because this return
-				// happens before the add, the finally block still removes the id that the other
-				// run registered.
+				// Guards against overlapping runs of the same schedule. This return happens before
+				// the add, so the finally block leaves the id that the other run registered.
 				if(m_COMLink.IsScheduledReportRunning(m_strScheduleID))//Make sure report is not already running
 				{
 					return;//skip this event if this report is already being generated
@@ -113,6 +113,7 @@ namespace COMLink
 				// From here on the finally block must remove this id, or the schedule stays marked
 				// running and is skipped every time.
 				m_COMLink.AddRunningScheduledReport(m_strScheduleID);
+				bAddedRunning = true;
                 
 				LANDETROLog.LogEntry(LANDETROLogType.LOGDEBUG, " ========================================================================================= ");
                 
@@ -355,8 +356,11 @@ namespace COMLink
 			{
 				try
 				{
-					LANDETROLog.LogEntry(LANDETROLogType.LOGDEBUG, "Removing report from running scheduled reports list.");
-					m_COMLink.RemoveRunningScheduledReport(m_strScheduleID);
+					if (bAddedRunning)
+					{
+						LANDETROLog.LogEntry(LANDETROLogType.LOGDEBUG, "Removing report from running scheduled reports list.");
+						m_COMLink.RemoveRunningScheduledReport(m_strScheduleID);
+					}
 					if (m_schedSettings != null)
 					{
 						// A second save happens only if this run holds the mutex, which only the
