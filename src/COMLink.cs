@@ -261,6 +261,7 @@ namespace COMLink
                 p.StartInfo.FileName = "rcsvcmon.exe";
                 p.StartInfo.CreateNoWindow = false;				
 				p.Start();
+                p.Close();
             }
             catch (Exception x)
             {
@@ -440,6 +441,7 @@ namespace COMLink
                     Microsoft.Win32.Registry.LocalMachine.OpenSubKey( Config.RegistryConfig, true );
                 
                 gfiRegistry.SetValue( "UpdateScheduled", 1 );
+                gfiRegistry.Close();
                 
                 GFILog.LogEntry(GFILogType.FullDetails,"UpdateScheduled=1");
             }
@@ -588,9 +590,9 @@ namespace COMLink
                 // run for one call because the branches are separate if statements, not else-if.
                 if (strMessage.Equals("GenerateReport"))
                 {
-                    // The running check is repeated inside GenerateReport; the check and the later
-                    // add are separate locked steps, so two callers can both pass them before
-                    // either one adds the id.
+                    // The running check is repeated inside GenerateReport; two callers can both
+                    // pass them, but the worker checks and adds the id under this object's lock,
+                    // so only one of them generates.
                     if (IsScheduledReportRunning(strReport))
                     {
                         GFILog.LogEntry(GFILogType.FullDetails, "Scheduled report" + strReport + " being scheduled right now.");

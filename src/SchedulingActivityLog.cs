@@ -52,19 +52,22 @@ namespace COMLink
 				lock(this)
 				{
 					Encoding enc = System.Text.Encoding.GetEncoding("UTF-8");
-					StreamWriter objStreamWriter = new StreamWriter(m_sLogFile, true, enc);
-					string sLineNumber = String.Format("{0:X8}", m_iLineNumber);
-					string sLogType = GetLogTypeString(logType);
-					// Seconds since 1970-01-01 UTC, truncated to int. For example, 90 seconds plus
-					// 0.7 is written as 90.
-					TimeSpan ts = DateTime.UtcNow - new DateTime(1970, 1, 1);
-					int seconds = (int)ts.TotalSeconds;
+					// The using block closes the file also when the write fails.
+					using (StreamWriter objStreamWriter = new StreamWriter(m_sLogFile, true, enc))
+					{
+						string sLineNumber = String.Format("{0:X8}", m_iLineNumber);
+						string sLogType = GetLogTypeString(logType);
+						// Seconds since 1970-01-01 UTC, truncated to int. For example, 90 seconds plus
+						// 0.7 is written as 90.
+						TimeSpan ts = DateTime.UtcNow - new DateTime(1970, 1, 1);
+						int seconds = (int)ts.TotalSeconds;
 
-					objStreamWriter.WriteLine(String.Format("{0}|{1}|{2}|{3}|{4}", sLineNumber, sProductId, seconds, sLogType, sDescription));
-					objStreamWriter.Flush();
-					objStreamWriter.Close();
+						objStreamWriter.WriteLine(String.Format("{0}|{1}|{2}|{3}|{4}", sLineNumber, sProductId, seconds, sLogType, sDescription));
+						objStreamWriter.Flush();
+						objStreamWriter.Close();
 
-					m_iLineNumber++;
+						m_iLineNumber++;
+					}
 				}
 			}
 			catch (Exception e)
@@ -84,14 +87,16 @@ namespace COMLink
 				lock(this)
 				{
 					Encoding enc = System.Text.Encoding.GetEncoding("UTF-8");
-					StreamWriter objStreamWriter = new StreamWriter(m_sLogFile, true, enc);
-					string sLineNumber = String.Format("{0:X8}", m_iLineNumber);
+					using (StreamWriter objStreamWriter = new StreamWriter(m_sLogFile, true, enc))
+					{
+						string sLineNumber = String.Format("{0:X8}", m_iLineNumber);
 
-					objStreamWriter.WriteLine(String.Format("{0}|{1}|{2}|{3}|{4}", sLineNumber, sProductId, sDate, sLogType, sDescription));
-					objStreamWriter.Flush();
-					objStreamWriter.Close();
+						objStreamWriter.WriteLine(String.Format("{0}|{1}|{2}|{3}|{4}", sLineNumber, sProductId, sDate, sLogType, sDescription));
+						objStreamWriter.Flush();
+						objStreamWriter.Close();
 
-					m_iLineNumber++;
+						m_iLineNumber++;
+					}
 				}
 			}
 			catch (Exception e)

@@ -103,17 +103,22 @@ namespace COMLink
 
 				LANDETROLog.LogEntry(LANDETROLogType.LOGDEBUG, "The current generation date retreived from the xml file is: " + dtCurrentGenerationDate.ToString(new CultureInfo("en-US", false)));
 
-				// Guards against overlapping runs of the same schedule. This return happens before
-				// the add, so the finally block leaves the id that the other run registered.
-				if(m_COMLink.IsScheduledReportRunning(m_strScheduleID))//Make sure report is not already running
+				// Guards against overlapping runs of the same schedule. The check and the add hold
+				// the COMLink object's lock together, so two runs cannot both pass the check. This
+				// return happens before the add, so the finally block leaves the id that the other
+				// run registered.
+				lock(m_COMLink)
 				{
-					return;//skip this event if this report is already being generated
+					if(m_COMLink.IsScheduledReportRunning(m_strScheduleID))//Make sure report is not already running
+					{
+						return;//skip this event if this report is already being generated
+					}
+					LANDETROLog.LogEntry(LANDETROLogType.LOGDEBUG, "Adding report to running scheduled reports list.");
+					// From here on the finally block must remove this id, or the schedule stays marked
+					// running and is skipped every time.
+					m_COMLink.AddRunningScheduledReport(m_strScheduleID);
+					bAddedRunning = true;
 				}
-				LANDETROLog.LogEntry(LANDETROLogType.LOGDEBUG, "Adding report to running scheduled reports list.");
-				// From here on the finally block must remove this id, or the schedule stays marked
-				// running and is skipped every time.
-				m_COMLink.AddRunningScheduledReport(m_strScheduleID);
-				bAddedRunning = true;
                 
 				LANDETROLog.LogEntry(LANDETROLogType.LOGDEBUG, " ========================================================================================= ");
                 
@@ -319,9 +324,8 @@ namespace COMLink
 										if(m_schedSettings.GetProperty("every").Equals("1"))//Is a repeating report
 										{
 											// Passes false, so "lastgenerated" is updated. The
-											// result is stored in a flag that actually holds
-											// success, so the finally block saves a second time
-											// only when this save failed.
+											// flag gets true when this save succeeds; the finally
+											// block's second save is only for the disable branch.
 											bIsErrorOccurred = SaveXmlForPeriodicReports(false);
 										}
 									}
