@@ -371,7 +371,7 @@ namespace COMLink
 
                 try
                 {
-                    // Synchronize w3new RPs to avoid any possible conflicts with concurrent RP synchronization
+                    // Synchronize all RPs to avoid any possible conflicts with concurrent RP synchronization
                     GFILog.LogEntry(GFILogType.FullDetails, "Attempting to create mutex.");
                     mtxClass = new MutexClass();
                     FrameworkSettings mtxSettings = new FrameworkSettings("GlobalMutex");
@@ -521,9 +521,7 @@ namespace COMLink
                     return null;
                 }
 
-                string strTemp = m_schedSettings.GetProperty("id");
-                
-                return strTemp;
+                return m_schedSettings.GetProperty("id");
             }
             catch (Exception ex)
             {
