@@ -466,26 +466,25 @@ namespace COMLink
 
 					if(i_cuantum != -1 && i_unit != -1)
 					{
-						int hour = 0;
 						int day = 0;
+						int hour = 0;
 						int minute = 0;
 						int month = 0;
-						// The variable names do not match their use. "hour" goes to AddDays and
-						// "day" goes to AddHours. For example, unit 1 with cuantum 2 adds 2 hours,
-						// and unit 3 with cuantum 2 adds 14 days.
+						// For example, unit 1 with cuantum 2 adds 2 hours, and unit 3 with cuantum 2
+						// adds 14 days.
 						switch(i_unit)
 						{
 							case 0://minutes
 								minute = i_cuantum;
 								break;
 							case 1://hours
-								day = i_cuantum;
-								break;
-							case 2://days
 								hour = i_cuantum;
 								break;
+							case 2://days
+								day = i_cuantum;
+								break;
 							case 3://weeks
-								hour = i_cuantum * 7;
+								day = i_cuantum * 7;
 								break;
 							case 4://months
 								month = i_cuantum;
@@ -494,19 +493,19 @@ namespace COMLink
 								// -1 is the marker for an unknown unit. Because it is also a day
 								// count, cuantum -1 with unit 2 looks the same and is rejected
 								// too.
-								hour = -1;
+								day = -1;
 								break;
 						}
 
-						if(hour == -1)
+						if(day == -1)
 						{
 							LANDETROLog.LogEntry(LANDETROLogType.LOGERROR, "Error calculating next schedule time value.");
 							return false;
 						}
 
 						DateTime nextGenDate = genDate;
-						nextGenDate = nextGenDate.AddDays(hour);
-						nextGenDate = nextGenDate.AddHours(day);
+						nextGenDate = nextGenDate.AddDays(day);
+						nextGenDate = nextGenDate.AddHours(hour);
 						nextGenDate = nextGenDate.AddMinutes(minute);
 						nextGenDate = nextGenDate.AddMonths(month);
 
@@ -515,8 +514,8 @@ namespace COMLink
 						{
 							LANDETROLog.LogEntry(LANDETROLogType.LOGDEBUG, "Rescheduling next generation time from the current time.");
 							nextGenDate = currentTime;
-							nextGenDate = nextGenDate.AddDays(hour);
-							nextGenDate = nextGenDate.AddHours(day);
+							nextGenDate = nextGenDate.AddDays(day);
+							nextGenDate = nextGenDate.AddHours(hour);
 							nextGenDate = nextGenDate.AddMinutes(minute);
 							nextGenDate = nextGenDate.AddMonths(month);
 						}
