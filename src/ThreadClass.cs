@@ -207,11 +207,11 @@ namespace COMLink
 						{
 							LANDETROLog.LogEntry(LANDETROLogType.LOGDEBUG, "Attempting to create mutex.");
 							FrameworkSettings settings = new FrameworkSettings("GlobalMutex");
-							string constant = settings.GetValue(0);
+							string sMtxName = settings.GetValue(0);
 
 							// Only a result of 1 proceeds. Any other value leaves the report
 							// enabled, so it will be retried.
-							if (mutex.createMutex(false, constant) != 1)
+							if (mutex.createMutex(false, sMtxName) != 1)
 							{
 								LANDETROLog.LogEntry(LANDETROLogType.LOGDEBUG, "Error or locked mutex");
 								return;
@@ -279,7 +279,7 @@ namespace COMLink
 				// type that implements IPlugin gets instantiated and run, so a DLL with several
 				// such types generates several times.
 				Assembly a = Assembly.LoadFrom(pluginCfg.PluginFolder + "\\" + sDllPath);
-				bool bLoagedOk = false;
+				bool bLoadedOk = false;
 				foreach(Type t in a.GetTypes())
 				{
 					if (t.IsPublic)
@@ -296,7 +296,7 @@ namespace COMLink
 								AppPlugin.AppPlugIn plugin = (AppPlugin.AppPlugIn)Activator.CreateInstance(a.GetType(t.ToString()));
 								if (plugin != null)
 								{
-									bLoagedOk = true;
+									bLoadedOk = true;
 									object[] pars = new object[7];
 									pars[0] = m_strScheduleID; 
 									pars[1] = m_strConfigFile;
@@ -347,7 +347,7 @@ namespace COMLink
 				}
 				a = null;
 
-				if(!bLoagedOk)
+				if(!bLoadedOk)
 				{
 					LANDETROLog.LogEntry(LANDETROLogType.LOGERROR, "Failed to load the pluginId for sched. report with id= {0}, name= {1}", m_strScheduleID, sReportName);
 				}
@@ -404,9 +404,9 @@ namespace COMLink
 				LANDETROLog.LogEntry(LANDETROLogType.LOGDEBUG, "Attempting to create mutex.");
 				mutex = new MutexClass();
 				FrameworkSettings settings = new FrameworkSettings("GlobalMutex");
-				string constant = settings.GetValue(0);
+				string sMtxName = settings.GetValue(0);
 
-				if (mutex.createMutex(false, constant) != 1)
+				if (mutex.createMutex(false, sMtxName) != 1)
 				{
 					LANDETROLog.LogEntry(LANDETROLogType.LOGDEBUG, "Error or locked mutex");
 					return false;
@@ -582,10 +582,10 @@ namespace COMLink
 				{
 					if(tmpTool.ChildToolsCount > 0)
 					{
-						FxTool ttmpTool = GetAppPlugin(tmpTool, sReportId);
-						if(ttmpTool != null && (ttmpTool.GetProperty("id").Equals(sReportId)))
+						FxTool foundTool = GetAppPlugin(tmpTool, sReportId);
+						if(foundTool != null && (foundTool.GetProperty("id").Equals(sReportId)))
 						{
-							return ttmpTool;
+							return foundTool;
 						}
 					}
 					tmpTool = tool.GetNextChildTool();
