@@ -78,10 +78,10 @@ namespace COMLink
 			// Set only when the disable branch gets the global mutex. The finally block uses it to
 			// decide the periodic save and the release.
 			bool bAcquiredMutex = false; // Has the mutex been acquired?
-			bool bIsErrorOccurred = false; // Flag indicating that report didn't generate successfuly
+			bool bPeriodicSaved = false; // Flag indicating that the repeating report's next date was saved
 			MutexClass mutex = null;
 			bool bErrorInConfigurationOccurred = false; // Flag indicating if an error occurred in any scheduled report's configuration
-			bool bDisableScheduledReport= false;  // Flag indicating that scheduled report was disabled
+			bool bRemoveScheduledReport= false;  // Flag indicating that scheduled report must be removed
 			bool bAddedRunning = false; // Has this run marked the schedule as running?
 			PropertiesInfoPlugin propInfo = null;
 			string sReportName = null;
@@ -126,7 +126,7 @@ namespace COMLink
 				if(Config.GetReportPackPath(m_strApp).Length == 0)
 				{
 					LANDETROLog.LogEntry(LANDETROLogType.LOGINFO, "ReportPack <{0}> not found. Discarding scheduled report <{1}>...", m_strApp, sReportName);
-					bDisableScheduledReport = true;
+					bRemoveScheduledReport = true;
 					bErrorInConfigurationOccurred = true;
 				}
 				else
@@ -190,7 +190,7 @@ namespace COMLink
 					// A missing report pack causes removal from the schedule list. A license
 					// failure only disables the report, so it can run again once the report is
 					// re-enabled.
-					if (bDisableScheduledReport)
+					if (bRemoveScheduledReport)
 					{
 						// Remove report from ScheduledReports list if it was a ReportPack associated to it wasn't found
 						m_COMLink.SendMessage("RemoveReport", null, null, m_strScheduleID);
@@ -326,7 +326,7 @@ namespace COMLink
 											// Passes false, so "lastgenerated" is updated. The
 											// flag gets true when this save succeeds; the finally
 											// block's second save is only for the disable branch.
-											bIsErrorOccurred = SaveXmlForPeriodicReports(false);
+											bPeriodicSaved = SaveXmlForPeriodicReports(false);
 										}
 									}
 
@@ -370,7 +370,7 @@ namespace COMLink
 						// A second save happens only if this run holds the mutex, which only the
 						// disable branch sets and which returns early. It passes true, so
 						// "lastgenerated" is not touched.
-						if (bAcquiredMutex && m_schedSettings.GetProperty("every").Equals("1") && !bIsErrorOccurred)
+						if (bAcquiredMutex && m_schedSettings.GetProperty("every").Equals("1") && !bPeriodicSaved)
 						{
 							SaveXmlForPeriodicReports(true);
 						}
